@@ -13,7 +13,6 @@ using CECommon.Interfaces;
 using CEActStuf.Settings;
 using System.Threading;
 using System.Net.Security;
-using CECommon.Extensions;
 namespace CEActStuf
 {
     /// <summary>

@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
-using CECommon.Extensions;
 
 namespace CEActStuf.Settings
 {

@@ -1,0 +1,10 @@
+// Stand-in for the host program's common library CECommon: only what the plug-in calls.
+namespace CECommon.Interfaces
+{
+    /// <summary>
+    /// Marks settings that the host validates; nothing is called through it here.
+    /// </summary>
+    public interface IValidate
+    {
+    }
+}
