@@ -46,7 +46,7 @@ namespace CECommon
         /// Reverses Encrypt; null or empty gives empty. The flag is taken for the host's signature:
         /// this stand-in knows one format only.
         /// </summary>
-        public static string Decrypt(string cipher, string key, bool legacyFormat)
+        public static string Decrypt(string cipher, string key, bool flag)
         {
             if (string.IsNullOrEmpty(cipher))
             {

@@ -78,7 +78,6 @@ namespace ZknService
             XmlElement message = null;
             XmlElement stuurgegevens = null;
             string reply;
-            context.Response.StatusCode = 200;
             try
             {
                 XmlDocument request = new XmlDocument();
