@@ -455,9 +455,18 @@ namespace CEActStuf
                                     // ".tif" gives "Brief.tif". Only Media[0] is exported, and an
                                     // empty Media list throws here.
                                     txtWriter.WriteAttributeString("a", "bestandsnaam", null, FieldPop.ConvertText(settings.GetFieldValue("FileName"), DocProcess) + Path.GetExtension(wfd.Media[0].FileName));
-                                    // The content type is fixed to application/pdf whatever the
-                                    // extension of the source file is.
-                                    txtWriter.WriteAttributeString("xm", "contentType", null, "application/pdf");
+                                    // The content type follows the extension of the same file, e.g.
+                                    // image/tiff for ".tif"; an extension not listed here is sent as
+                                    // application/octet-stream.
+                                    txtWriter.WriteAttributeString("xm", "contentType", null, Path.GetExtension(wfd.Media[0].FileName).ToLowerInvariant() switch
+                                    {
+                                        ".pdf" => "application/pdf",
+                                        ".tif" or ".tiff" => "image/tiff",
+                                        ".jpg" or ".jpeg" => "image/jpeg",
+                                        ".png" => "image/png",
+                                        ".txt" => "text/plain",
+                                        _ => "application/octet-stream",
+                                    });
                                     txtWriter.WriteAttributeString("xmlns", "xsi", null, "http://www.w3.org/2001/XMLSchema-instance");
                                     txtWriter.WriteAttributeString("xsi", "type", null, "a:BinaireInhoud");
 

@@ -124,7 +124,7 @@ namespace CEActStuf.Tests
         [Fact]
         public void ExportUploadsEachDocumentUnderItsOwnIdentifier()
         {
-            string[] files = { Path.Combine(this.service.Folder, "a.txt"), Path.Combine(this.service.Folder, "b.pdf") };
+            string[] files = { Path.Combine(this.service.Folder, "a.tif"), Path.Combine(this.service.Folder, "b.pdf") };
             File.WriteAllText(files[0], "first document");
             File.WriteAllBytes(files[1], new byte[] { 37, 80, 68, 70, 0, 255 });
             this.docProcess.CurrentExportDocumentsAll.Add(new WorkflowDocument("Brief A.doc", new Medium(files[0])));
@@ -136,9 +136,11 @@ namespace CEActStuf.Tests
             StoredDocument[] stored = this.service.Server.Documents.Values.Where(d => d.ZaakIdentificatie == "ZAAK-EXPORT").OrderBy(d => d.Bestandsnaam).ToArray();
             Assert.Equal(2, stored.Length);
             Assert.NotEqual(stored[0].Identificatie, stored[1].Identificatie);
-            Assert.Equal("Brief A.txt", stored[0].Bestandsnaam);
+            Assert.Equal("Brief A.tif", stored[0].Bestandsnaam);
+            Assert.Equal("image/tiff", stored[0].ContentType);
             Assert.Equal(File.ReadAllBytes(files[0]), stored[0].Content);
             Assert.Equal("Brief B.pdf", stored[1].Bestandsnaam);
+            Assert.Equal("application/pdf", stored[1].ContentType);
             Assert.Equal(File.ReadAllBytes(files[1]), stored[1].Content);
             Assert.All(stored, d => Assert.Equal(DateTime.Now.ToString("yyyyMMdd"), d.Metadata["creatiedatum"]));
             Assert.Null(this.docProcess.SelectedDocument);
