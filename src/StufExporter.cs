@@ -86,10 +86,10 @@ namespace CEActStuf
             XmlDocument xmlReqDoc = new XmlDocument();
 
             HttpWebRequest request = CreateWebRequest(settings.EndPointUrlDi02, settings);
-            // Delegate.Combine with the request's existing callback (null on a new request) yields
-            // a delegate that runs OnCertificateValidation. If more handlers were combined, the
-            // return value of the last one invoked decides the outcome.
-            request.ServerCertificateValidationCallback = (RemoteCertificateValidationCallback)Delegate.Combine(request.ServerCertificateValidationCallback, new RemoteCertificateValidationCallback(OnCertificateValidation));
+            // Adds OnCertificateValidation to the request's callback, which is null on a new
+            // request. If more handlers were added, the return value of the last one invoked
+            // decides the outcome.
+            request.ServerCertificateValidationCallback += OnCertificateValidation;
 
             xmlReqDoc.LoadXml(BuildMessageDi02(settings));
 
@@ -162,7 +162,7 @@ namespace CEActStuf
             request.Headers.Add("SOAPAction: \"http://www.egem.nl/StUF/sector/zkn/0310/voegZaakdocumentToe_Lk01\"");
             // Same callback hookup as the Di02 request, so a server certificate with any policy
             // error rejects the upload too.
-            request.ServerCertificateValidationCallback = (RemoteCertificateValidationCallback)Delegate.Combine(request.ServerCertificateValidationCallback, new RemoteCertificateValidationCallback(OnCertificateValidation));
+            request.ServerCertificateValidationCallback += OnCertificateValidation;
 
             xmlReqDoc.LoadXml(BuildMessageEdcLk01(settings, newDocId, wfd));
 
@@ -384,7 +384,7 @@ namespace CEActStuf
                             {
                                 txtWriter.WriteAttributeString("a", "entiteittype", null, "EDC");
                                 txtWriter.WriteAttributeString("a", "verwerkingssoort", null, "T");
-                                txtWriter.WriteElementString("ns", "identificatie", null, newDocId.ToString());
+                                txtWriter.WriteElementString("ns", "identificatie", null, newDocId);
                                 // Optional fields are written only when the converted value is not
                                 // blank. Each value is converted twice, once for the test and once
                                 // for output, so ConvertText must return the same result both
