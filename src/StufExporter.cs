@@ -250,7 +250,6 @@ namespace CEActStuf
 
         private String BuildMessageDi02(StufExportSettings settings)
         {
-            String retVal = null;
             using (MemoryStream ms = new MemoryStream())
             {
                 // UTF-8 without a byte order mark, so the UTF8.GetString below does not leave a
@@ -315,16 +314,12 @@ namespace CEActStuf
                 String xml = Encoding.UTF8.GetString(ms.ToArray());
                 XmlDocument xmldoc = new XmlDocument();
                 xmldoc.LoadXml(xml);
-                retVal = xmldoc.OuterXml;
+                return xmldoc.OuterXml;
             }
-
-            return retVal;
         }
 
         private String BuildMessageEdcLk01(StufExportSettings settings, String newDocId, WorkflowDocument wfd)
         {
-            String retVal = null;
-
             using (MemoryStream ms = new MemoryStream())
             {
                 Encoding enc = new UTF8Encoding(false);
@@ -505,10 +500,8 @@ namespace CEActStuf
                 String xml = Encoding.UTF8.GetString(ms.ToArray());
                 XmlDocument xmldoc = new XmlDocument();
                 xmldoc.LoadXml(xml);
-                retVal = xmldoc.OuterXml;
+                return xmldoc.OuterXml;
             }
-
-            return retVal;
         }
 
 

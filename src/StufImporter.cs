@@ -177,13 +177,11 @@ namespace CEActStuf
         /// </summary>
         private string BuildZaakDocumentLezen(StufImportSettings settings, IDocumentProcess docProcess, string documentId)
         {
-            string str = null;
             using (MemoryStream objectStream = new MemoryStream())
             {
 
                 //UTF8 without BOM
                 Encoding utf8 = new UTF8Encoding(false);
-                string result;
                 using (XmlTextWriter objectXMLStreamWriter = new XmlTextWriter(objectStream, utf8))
                 {
                     //Begin Xml
@@ -280,15 +278,14 @@ namespace CEActStuf
                 }
                 // The bytes have no BOM, so the decoded string starts directly with the XML
                 // declaration.
-                result = Encoding.UTF8.GetString(objectStream.ToArray());
+                string result = Encoding.UTF8.GetString(objectStream.ToArray());
 
                 XmlDocument xdoc = new XmlDocument();
                 // Reparsing and taking OuterXml returns a normalised string; the caller parses it
                 // again with LoadXml.
                 xdoc.LoadXml(result);
-                str = xdoc.OuterXml;
+                return xdoc.OuterXml;
             }
-            return str;
         }
 
         /// <summary>
