@@ -67,7 +67,7 @@ namespace CEActStuf
                     {
 
                         var ServiceResult = rd.ReadToEnd();
-                        progress.Report(new ProgressMessage(ServiceResult.ToString(), processId, ProgressTypes.ServiceReceive));
+                        progress.Report(new ProgressMessage(ServiceResult, processId, ProgressTypes.ServiceReceive));
 
                         XmlDocument xdoc = new XmlDocument();
                         xdoc.LoadXml(ServiceResult);
