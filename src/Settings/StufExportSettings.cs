@@ -103,9 +103,9 @@ namespace CEActStuf.Settings
             var docSettings = new CEContentType().LoadFromXml(xnMain, optional, "DocumentContentType");
             foreach (var field in docSettings.FieldLinks)
             {
-                var value = this.DocumentContentType.FieldLinks.FirstOrDefault(p => p.Name.Equals(field.Name, StringComparison.OrdinalIgnoreCase));
+                var link = this.DocumentContentType.FieldLinks.FirstOrDefault(p => p.Name.Equals(field.Name, StringComparison.OrdinalIgnoreCase));
                 // Stored links whose names are not in the default set are ignored.
-                if (value != null) { value.Value = field.Value; }
+                if (link != null) { link.Value = field.Value; }
             }
 
             return this;

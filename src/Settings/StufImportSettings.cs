@@ -80,8 +80,8 @@ namespace CEActStuf.Settings
             var docSettings = new CEContentType().LoadFromXml(xnMain, optional, "DocumentContentType");
             foreach (var field in docSettings.FieldLinks)
             {
-                var value = this.DocumentContentType.FieldLinks.FirstOrDefault(p => p.Name.Equals(field.Name, StringComparison.OrdinalIgnoreCase));
-                if (value != null) { value.Value = field.Value; }
+                var link = this.DocumentContentType.FieldLinks.FirstOrDefault(p => p.Name.Equals(field.Name, StringComparison.OrdinalIgnoreCase));
+                if (link != null) { link.Value = field.Value; }
             }
 
             return this;
